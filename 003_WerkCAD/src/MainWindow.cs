@@ -1317,7 +1317,7 @@ namespace WerkCAD
                     // drawing file inside the data directory; otherwise it just pre-fills the file
                     // name.
                     bool hintAvailable = smokeReport != null && !string.IsNullOrEmpty(hintPath) &&
-                        Path.GetFullPath(hintPath!).StartsWith(Path.GetFullPath(dataDirectory!).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) &&
+                        Path.GetFullPath(hintPath!).StartsWith(Path.GetFullPath(dataDirectory!).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
                         new[] { ".zcad", ".wcad", ".dxf", ".dwg" }.Contains(Path.GetExtension(hintPath!).ToLowerInvariant()) &&
                         File.Exists(hintPath!);
                     // A cancelled dialog returns with ok false; the finally still answers.

@@ -98,8 +98,10 @@ namespace WerkCAD {
       // Falls back to the machine name when the MachineGuid key or value is missing.
       using(RegistryKey machineKey=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")){if(machineKey!=null)machine=Convert.ToString(machineKey.GetValue("MachineGuid",machine));}
       // Device id is the lowercase hex SHA-256 of "machine|user SID", 64 characters. Device-bound
-      // licences therefore match only this machine and this Windows account.
-      using(SHA256 sha=SHA256.Create())device=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(machine+"|"+WindowsIdentity.GetCurrent().User.Value))).Replace("-","").ToLowerInvariant();
+      // licences therefore match only this machine and this Windows account. Mono has no user SID
+      // (WindowsIdentity.User is not implemented there), so the user name stands in for it.
+      string user;try{user=WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){user=Environment.UserName;}
+      using(SHA256 sha=SHA256.Create())device=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(machine+"|"+user))).Replace("-","").ToLowerInvariant();
       try{
         Directory.CreateDirectory(folder); string file=Path.Combine(folder,"clock.dpapi");
         if(File.Exists(file))clock=Unprotect<LicenseClock>(File.ReadAllBytes(file));

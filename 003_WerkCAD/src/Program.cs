@@ -44,9 +44,9 @@ namespace WerkCAD {
     Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
     Application.ThreadException += (s, e) => MessageBox.Show("ZEL2CAD hat einen Fehler gemeldet:\n\n" + e.Exception.Message, "ZEL2CAD", MessageBoxButtons.OK, MessageBoxIcon.Error);
     using (var w = new MainWindow(data, smoke, open)) Application.Run(w);
-    // Without a report path the exit code is 0. With one, it is 0 only if the file exists and
-    // contains "ok":true, otherwise 1.
-    return smoke != null && File.Exists(smoke) && File.ReadAllText(smoke).Contains("\"ok\":true") ? 0 : smoke == null ? 0 : 1;
+    // Without a report path the exit code is 0. With one, it is 0 only if the file exists and its
+    // top-level ok is true (the checks inside it carry ok fields of their own), otherwise 1.
+    return smoke != null && File.Exists(smoke) && Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(smoke)).TryGetValue("ok", out object ok) && true.Equals(ok) ? 0 : smoke == null ? 0 : 1;
    } catch (Exception ex) { if (smoke != null) File.WriteAllText(smoke, Json.Serialize(new { ok = false, error = ex.ToString() }), Encoding.UTF8); else MessageBox.Show("ZEL2CAD konnte nicht gestartet werden.\n\n" + ex.Message, "ZEL2CAD", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
   }
   /// <summary>

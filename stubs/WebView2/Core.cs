@@ -159,6 +159,8 @@ namespace Microsoft.Web.WebView2.Core
                 removeEventListener: (type, listener, options) => target.removeEventListener(type, listener, options),
                 __dispatch: data => target.dispatchEvent(new MessageEvent('message', { data }))
             };
+            const open = window.open;
+            window.open = (url, ...rest) => { window.__webview2Opened = url ? new URL(url, location.href).href : 'about:blank'; return open.call(window, url, ...rest); };
             let title = null;
             setInterval(() => { if (document.title !== title) { title = document.title; window.__webview2Title(title); } }, 250);
         })()";
@@ -168,6 +170,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly List<Regex> filters = new List<Regex>();
         readonly Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly List<string> scripts = new List<string>();
+        readonly HashSet<ITarget> popups = new HashSet<ITarget>();
         IPage page;
         Task adopting = Task.CompletedTask;
         internal bool Closed;
@@ -211,8 +214,8 @@ namespace Microsoft.Web.WebView2.Core
             await target.SetRequestInterceptionAsync(true);
             target.Request += OnRequest;
             target.Popup += OnPopup;
-            target.Close += delegate { ui.Post(_ => { if (!Closed) WindowCloseRequested?.Invoke(this, null); }, null); };
-            target.Error += delegate { ui.Post(_ => { if (!Closed) ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs()); }, null); };
+            target.Close += delegate { ui.Post(_ => { if (!Closed && page == target) WindowCloseRequested?.Invoke(this, null); }, null); };
+            target.Error += delegate { ui.Post(_ => { if (!Closed && page == target) ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs()); }, null); };
             environment.Browser.Disconnected += delegate { ui.Post(_ => { if (!Closed) ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs()); }, null); };
         }
 
@@ -292,13 +295,14 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        /// <summary>window.open: the handler may give a NewWindow, which takes over the popup page; otherwise the popup is closed.</summary>
+        /// <summary>window.open (the address it was given is kept by the bridge): the handler may give a NewWindow, which takes over the popup page; otherwise the popup is closed.</summary>
         void OnPopup(object sender, PopupEventArgs e)
         {
-            var popup = e.PopupPage;
+            if (!popups.Add(e.PopupPage.Target)) return;
             ui.Post(async _ =>
             {
-                var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = popup.Url };
+                var popup = e.PopupPage;
+                var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = await page.EvaluateExpressionAsync<string>("window.__webview2Opened") };
                 if (!Closed) NewWindowRequested?.Invoke(this, args);
                 if (args.Deferral != null) await args.Deferral.Done.Task;
                 if (args.NewWindow != null) await (args.NewWindow.adopting = args.NewWindow.AdoptAsync(popup));
@@ -311,11 +315,7 @@ namespace Microsoft.Web.WebView2.Core
             var own = page;
             await AttachAsync(popup, new System.Drawing.Size());
             await own.CloseAsync();
-            foreach (var script in new[] { Bridge }.Concat(scripts))
-            {
-                await popup.EvaluateExpressionOnNewDocumentAsync(script);
-                await popup.EvaluateExpressionAsync(script);
-            }
+            foreach (var script in new[] { Bridge }.Concat(scripts)) await popup.EvaluateExpressionAsync(script);
         }
 
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext)
