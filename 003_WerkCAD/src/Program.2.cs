@@ -334,7 +334,7 @@ namespace WerkCAD
                         // most 8,388,608 bytes, so absolute entries outside both folders are
                         // rejected.
                         string full = Path.GetFullPath(Path.IsPathRooted(file) ? file : Path.Combine(systemFonts, file));
-                        if (full.StartsWith(systemFonts.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && Path.GetExtension(full).Equals(".ttf", StringComparison.OrdinalIgnoreCase) && File.Exists(full) && new FileInfo(full).Length <= 8L * 1024 * 1024) { found = full; break; }
+                        if (full.StartsWith(Path.GetFullPath(systemFonts).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && Path.GetExtension(full).Equals(".ttf", StringComparison.OrdinalIgnoreCase) && File.Exists(full) && new FileInfo(full).Length <= 8L * 1024 * 1024) { found = full; break; }
                     }
                     if (found != null) break;
                 }
