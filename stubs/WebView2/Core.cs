@@ -174,6 +174,7 @@ namespace Microsoft.Web.WebView2.Core
         IPage page;
         Task adopting = Task.CompletedTask;
         internal bool Closed;
+        readonly ManualResetEventSlim closing = new ManualResetEventSlim();
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string DocumentTitle { get; private set; } = "";
@@ -231,11 +232,17 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (Closed) return;
             Closed = true;
+            closing.Set();
             if (!page.IsClosed) Task.Run(() => page.CloseAsync()).Wait(5000);
         }
 
-        /// <summary>Runs a handler on the UI thread and waits for it.</summary>
-        void Send(Action action) { ui.Send(_ => action(), null); }
+        /// <summary>Runs a handler on the UI thread and waits for it, or until the view is closed (the UI thread may be gone by then).</summary>
+        void Send(Action action)
+        {
+            var done = new ManualResetEventSlim();
+            ui.Post(_ => { try { if (!Closed) action(); } finally { done.Set(); } }, null);
+            WaitHandle.WaitAny(new[] { done.WaitHandle, closing.WaitHandle });
+        }
 
         async void OnRequest(object sender, RequestEventArgs e)
         {

@@ -26,7 +26,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public WebView2()
         {
-            SetStyle(ControlStyles.Selectable | ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
+            SetStyle(ControlStyles.Selectable | ControlStyles.UserPaint, true);
             refresh.Tick += async delegate { await RefreshFrameAsync(); };
         }
 
@@ -62,7 +62,6 @@ namespace Microsoft.Web.WebView2.WinForms
                 frame = new Bitmap(new MemoryStream(png));
                 Invalidate();
             }
-            catch (Exception) { }
             finally { refreshing = false; }
         }
 

@@ -119,6 +119,11 @@ public class FeatureTests
             desktop.Script("$('private-accepted').checked = true; true");
             Assert.Equal("Private Nutzung muss ausdruecklich bestaetigt werden.", desktop.Next("feature-result", () => desktop.Click("license-private"))["error"]);
             Assert.Equal("Bitte Namen und Bestellnummer prüfen.", desktop.Next("feature-result", () => desktop.Click("license-mail"))["error"]);
+            string shell = null;
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:support@cad-service.example") { UseShellExecute = true }); }
+            catch (System.ComponentModel.Win32Exception e) { shell = e.Message; }
+            desktop.Script("$('licensee').value = 'Max Muster'; $('order').value = 'A-1'; true");
+            Assert.Equal(shell, desktop.Next("feature-result", () => desktop.Click("license-mail"))["error"]);
         }
     }
 
