@@ -89,15 +89,15 @@ internal sealed class Desktop : IDisposable
         return (Dictionary<string, object>)all[before];
     }
 
-    /// <summary>Answers the open file dialog as a user does: the path into the file name box, then Open.</summary>
-    internal void Choose(string path)
+    /// <summary>Answers a file dialog as a user does: the path into the file name box, then Open (or Save).</summary>
+    internal void Choose(string path, string button = "Open")
     {
         Form dialog = null;
-        Wait(() => (dialog = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<Button>().Any(b => b.Text == "Open")))) != null, "Dateiauswahl");
+        Wait(() => (dialog = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<Button>().Any(b => b.Text == button)))) != null, "Dateiauswahl");
         OnUi(() =>
         {
-            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = path;
-            dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+            dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
             return 0;
         });
     }

@@ -133,4 +133,39 @@ public class NativeRefusalTests
             Assert.Equal(0, many["count"]);
         }
     }
+
+    [Fact]
+    public void ASaveRefusesAnExtensionChangedInTheDialog()
+    {
+        using (var desktop = new Desktop(data, false))
+        {
+            desktop.Script("WerkCAD.addLine(0, 0, 5, 5); $('format').value = 'svg'; true");
+            var saved = desktop.Next("save-result", () => { desktop.Click("export"); desktop.Choose(Path.Combine(data, "plan.png"), "Save"); });
+            Assert.StartsWith("Die Dateiendung muss zum gewählten Format .svg passen.", (string)saved["error"]);
+            Assert.False(File.Exists(Path.Combine(data, "plan.png")));
+            Desktop.OnUi(() => { desktop.Window.Close(); return 0; });
+            desktop.Answer(System.Windows.Forms.DialogResult.No);
+        }
+    }
+
+    [Fact]
+    public void SavesRefuseUnknownFormatsTheProtectedImportSourceAndOutsideChanges()
+    {
+        string dxf = Drawings.Write(Directory.CreateDirectory(data).FullName, "plan.dxf", Drawings.Plan);
+        using (var desktop = new Desktop(data, true, dxf))
+        {
+            Desktop.Wait(() => desktop.Script("WerkCAD.getFileState().source") == "\"plan.dxf\"", "plan.dxf");
+            Assert.Equal("Dieses Dateiformat kann nicht gespeichert werden.", desktop.Request("save", "{ mode: 'export', name: 'plan.exe', data: btoa('x') }")["error"]);
+            Assert.Equal("Die ursprüngliche Importdatei ist geschützt. Bitte einen anderen Dateinamen wählen.", ((Dictionary<string, object>)desktop.Run("WerkCAD.save('document-as', 'dxf', 'ACAD2000', 'plan')"))["error"]);
+        }
+        Assert.Equal(Drawings.Plan, File.ReadAllText(dxf));
+        string zcad = Drawings.Write(data, "plan.zcad", "{\"format\":\"werkcad\",\"name\":\"plan\",\"entities\":[]}");
+        using (var desktop = new Desktop(data, true, zcad))
+        {
+            Desktop.Wait(() => desktop.Script("WerkCAD.getFileState().source") == "\"plan.zcad\"", "plan.zcad");
+            File.WriteAllText(zcad, "{\"format\":\"werkcad\",\"entities\":[1]}");
+            Assert.StartsWith("Die Datei wurde seit dem Öffnen", (string)desktop.Next("save-result", () => desktop.Click("save"))["error"]);
+            Assert.Equal("{\"format\":\"werkcad\",\"entities\":[1]}", File.ReadAllText(zcad));
+        }
+    }
 }

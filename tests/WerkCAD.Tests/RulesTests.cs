@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using WerkCAD;
@@ -85,40 +84,5 @@ public class RulesTests
         NativeExchange.Mode = "own";
         try { await Assert.ThrowsAsync<DrawingReadException>(() => NativeExchange.ConvertFileAsync(dwg, Path.Combine(folder, "own.dxf"))); }
         finally { NativeExchange.Mode = "auto"; }
-    }
-
-    /// <summary>A self-test window, not shown, whose private save runs with the fields the test sets.</summary>
-    static Task Save(MainWindow window, Dictionary<string, object> fields, string name, string text)
-    {
-        fields["id"] = "1"; fields["name"] = name; fields["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-        return (Task)typeof(MainWindow).GetMethod("SaveNativeAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { fields });
-    }
-
-    static void Set(MainWindow window, string field, object value) { typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, value); }
-
-    [Fact]
-    public async Task SavesRefuseUnknownFormatsTheProtectedSourceAndOutsideChanges()
-    {
-        string data = Path.Combine(folder, "data");
-        Directory.CreateDirectory(data);
-        using (var window = new MainWindow(data, Path.Combine(folder, "report.json"), null))
-        {
-            Set(window, "services", new NativeServices(data, true, window));
-            await Save(window, new Dictionary<string, object> { { "mode", "export" } }, "plan.exe", "x");
-            Assert.False(File.Exists(Path.Combine(data, "plan.exe")));
-            string source = Drawings.Write(data, "plan.dxf", "Original");
-            Set(window, "protectedImportPath", source);
-            await Save(window, new Dictionary<string, object> { { "mode", "export" } }, "plan.dxf", "neu");
-            Assert.Equal("Original", File.ReadAllText(source));
-            string active = Drawings.Write(data, "plan.zcad", "von aussen");
-            Set(window, "activeDrawingPath", active);
-            Set(window, "activeDrawingFingerprint", FileConflictGuard.Fingerprint(Encoding.UTF8.GetBytes("geöffnet")));
-            var document = new Dictionary<string, object> { { "mode", "document" } };
-            await Save(window, document, "plan.zcad", "{\"format\":\"werkcad\",\"entities\":[]}");
-            Assert.Equal("von aussen", File.ReadAllText(active));
-            Set(window, "activeDrawingFingerprint", FileConflictGuard.ReadFingerprint(active));
-            await Save(window, document, "plan.zcad", "{\"format\":\"werkcad\",\"entities\":[]}");
-            Assert.Equal("{\"format\":\"werkcad\",\"entities\":[]}", File.ReadAllText(active));
-        }
     }
 }
