@@ -193,6 +193,7 @@ namespace Microsoft.Web.WebView2.Core
         internal static async Task<CoreWebView2> CreateAsync(CoreWebView2Environment env, SynchronizationContext context, System.Drawing.Size size)
         {
             var core = new CoreWebView2(env, context);
+            env.Browser.Disconnected += delegate { context.Post(_ => { if (!core.Closed) core.ProcessFailed?.Invoke(core, new CoreWebView2ProcessFailedEventArgs()); }, null); };
             await core.AttachAsync(await env.Browser.NewPageAsync(), size);
             return core;
         }
@@ -217,7 +218,6 @@ namespace Microsoft.Web.WebView2.Core
             target.Popup += OnPopup;
             target.Close += delegate { ui.Post(_ => { if (!Closed && page == target) WindowCloseRequested?.Invoke(this, null); }, null); };
             target.Error += delegate { ui.Post(_ => { if (!Closed && page == target) ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs()); }, null); };
-            environment.Browser.Disconnected += delegate { ui.Post(_ => { if (!Closed) ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs()); }, null); };
         }
 
         internal void Resize(System.Drawing.Size size)
