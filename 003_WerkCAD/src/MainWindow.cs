@@ -1302,7 +1302,7 @@ namespace WerkCAD
             {
                 using (OpenFileDialog dialog = new OpenFileDialog())
                 {
-                    dialog.Title = reference ? "Zeichnungsreferenz wählen" : "BRIRIBEX · Zeichnung öffnen";
+                    dialog.Title = reference ? "Zeichnungsreferenz wählen" : NativeText("BRIRIBEX · Zeichnung öffnen");
                     // DWG appears in the filter only when NativeExchange reports support.
                     dialog.Filter = NativeExchange.SupportsDwg()
                         ? "CAD-Zeichnungen|*.zcad;*.wcad;*.dxf;*.dwg|BRIRIBEX|*.zcad;*.wcad|DXF|*.dxf|DWG|*.dwg"

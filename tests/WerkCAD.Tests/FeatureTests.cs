@@ -205,7 +205,12 @@ public class FeatureTests
             Assert.Equal("Cloud backup is disabled.", desktop.Next("cloud-result", () => desktop.Click("cloud-backup"))["error"]);
         }
         using (var desktop = new Desktop(data))
+        {
             Assert.Equal("Cloud backup is disabled.", desktop.Next("cloud-result", () => desktop.Click("cloud-backup"))["error"]);
+            Assert.Equal("\"en\"", desktop.Script("$('language').value"));
+            desktop.Script("$('language').value = 'de'; $('language').dispatchEvent(new Event('change')); true");
+            Desktop.Wait(() => File.ReadAllText(Path.Combine(data, "Language.txt")) == "de", "Language.txt: de");
+        }
     }
 
     [Fact]
