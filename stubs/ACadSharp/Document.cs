@@ -116,7 +116,6 @@ namespace ACadSharp.Tables
         public Layout Layout { get; internal set; }
         public EntityCollection Entities { get; }
         public BlockRecord() { Entities = new EntityCollection(this); }
-        internal bool IsSpace { get { return Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase); } }
     }
 
     /// <summary>Entries by name, ignoring case, in the order they were added.</summary>

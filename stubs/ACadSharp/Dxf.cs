@@ -66,7 +66,7 @@ namespace ACadSharp.IO
                     if (section == "HEADER") Header(doc, body);
                     else if (section == "TABLES" && name == "DIMSTYLE") doc.DimensionStyles.Add(Entry(new DimensionStyle(), body, 105));
                     else if (section == "TABLES" && name == "BLOCK_RECORD") doc.BlockRecords.Add(Entry(new BlockRecord(), body, 5));
-                    else if (section == "BLOCKS" && name == "BLOCK") { block = Text(body, 2); if (!doc.BlockRecords.Contains(block)) doc.BlockRecords.Add(new BlockRecord { Name = block }); }
+                    else if (section == "BLOCKS" && name == "BLOCK") Space(doc, block = Text(body, 2));
                     else if (section == "BLOCKS" && name == "ENDBLK") block = null;
                     else if (section == "BLOCKS" && block != null) Space(doc, block).Entities.Add(ReadEntity(name, body));
                     else if (section == "ENTITIES")

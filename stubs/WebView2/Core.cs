@@ -382,7 +382,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
         {
-            byte[] image = await page.ScreenshotDataAsync();
+            byte[] image = await ScreenshotAsync();
             await imageStream.WriteAsync(image, 0, image.Length);
         }
 
