@@ -614,11 +614,12 @@ namespace WerkCAD
             try
             {
                 // Loops over a copy of the keys because entries are updated inside the loop and
-                // WatchReferences may replace the list while this poll awaits.
+                // WatchReferences may replace the list while this poll awaits; a path it removed
+                // is skipped and never stored again.
                 foreach (string path in watchedReferences.Keys.ToArray())
                 {
                     string signature = ReferenceSignature(path);
-                    if (signature == watchedReferences[path]) continue;
+                    if (!watchedReferences.TryGetValue(path, out string? stored) || signature == stored) continue;
                     // A vanished file is reported once: storing missing keeps later ticks quiet
                     // until the file returns with a new signature.
                     if (signature == "missing")
@@ -630,10 +631,10 @@ namespace WerkCAD
                     try
                     {
                         DrawingTransfer item = await PrepareDrawingAsync(path);
-                        // If the file changed again during the conversion, that copy is dropped
-                        // and the stored signature is left alone, so the next tick converts the
-                        // newer content.
-                        if (ReferenceSignature(path) != signature) { ForgetTransfer(item); continue; }
+                        // If the file changed again during the conversion, or is no longer
+                        // watched, that copy is dropped and the stored signature is left alone, so
+                        // the next tick converts the newer content.
+                        if (!watchedReferences.ContainsKey(path) || ReferenceSignature(path) != signature) { ForgetTransfer(item); continue; }
                         watchedReferences[path] = signature;
                         PostNativeMessage(Program.Json.Serialize(new { type = "reference-update", path, name = item.Name, ok = true, file = item.Description() }));
                     }
@@ -645,6 +646,7 @@ namespace WerkCAD
                     {
                         // A file that fails for other reasons is marked as seen, so the error is
                         // reported once rather than on every tick.
+                        if (!watchedReferences.ContainsKey(path)) continue;
                         watchedReferences[path] = signature;
                         PostNativeMessage(Program.Json.Serialize(new { type = "reference-update", path, ok = false, error = exception.Message }));
                     }

@@ -40,6 +40,20 @@ public class FeatureTests
             var released = desktop.Next("feature-result", () => desktop.Script("document.querySelectorAll('#references button')[1].click()"));
             Assert.Equal(0, released["count"]);
             Assert.Equal("0", desktop.Script("WerkCAD.references.length"));
+            // A list cleared while a changed DWG reference converts stays empty and reports nothing.
+            string dwg = Path.Combine(data, "referenz.dwg"), conversions = Path.Combine(data, "Conversions");
+            Assert.Equal(0, Drawings.Run("Zel2CAD.Exchange.exe", Drawings.Write(data, "plan.dxf", Drawings.Plan), dwg, "ACAD2000").Item1);
+            Assert.True((bool)((Dictionary<string, object>)desktop.Run("WerkCAD.addReference(" + Js(dwg) + ")"))["ok"]);
+            Assert.Equal(1, desktop.Request("feature", "{ action: 'reference-watch', paths: [" + Js(dwg) + "] }")["count"]);
+            var folders = Directory.GetDirectories(conversions);
+            int updates = desktop.Received("reference-update").Length;
+            File.SetLastWriteTimeUtc(dwg, DateTime.UtcNow.AddMinutes(1));
+            string converting = null;
+            Desktop.Wait(() => (converting = Directory.GetDirectories(conversions).Except(folders).FirstOrDefault()) != null, "Umwandlung");
+            Assert.Equal(0, desktop.Request("feature", "{ action: 'reference-watch', paths: [] }")["count"]);
+            Desktop.Wait(() => !Directory.Exists(converting) || desktop.Received("reference-update").Length > updates, "Umwandlungsende");
+            System.Threading.Thread.Sleep(3500);
+            Assert.Equal(updates, desktop.Received("reference-update").Length);
         }
     }
 
