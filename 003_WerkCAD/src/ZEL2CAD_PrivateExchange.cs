@@ -112,9 +112,10 @@ internal static class LicenseOutput {
             using(var brush=new SolidBrush(Color.FromArgb(154,45,24)))
             using(var format=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center}){
                 g.Clear(Color.White);
-                // The source is drawn unscaled at the origin, so its pixels keep their size. The
-                // white from Clear fills the band and shows through transparent areas.
-                g.DrawImageUnscaled(image,0,0);
+                // The source is drawn at the origin into a rectangle of its own pixel size, so its
+                // pixels keep their size whatever its resolution. The white from Clear fills the
+                // band and shows through transparent areas.
+                g.DrawImage(image,0,0,image.Width,image.Height);
                 g.DrawString(PrivateLabel,font,brush,new RectangleF(0,image.Height,image.Width,band),format);
                 using(var output=new MemoryStream()){bitmap.Save(output,ImageFormat.Png);return output.ToArray();}
             }
