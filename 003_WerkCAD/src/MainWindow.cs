@@ -631,9 +631,9 @@ namespace WerkCAD
                     try
                     {
                         DrawingTransfer item = await PrepareDrawingAsync(path);
-                        // If the file changed again during the conversion, or is no longer
-                        // watched, that copy is dropped and the stored signature is left alone, so
-                        // the next tick converts the newer content.
+                        // If the file changed again during the conversion, that copy is dropped
+                        // and the stored signature is left alone, so the next tick converts the
+                        // newer content. A path no longer watched drops its copy the same way.
                         if (!watchedReferences.ContainsKey(path) || ReferenceSignature(path) != signature) { ForgetTransfer(item); continue; }
                         watchedReferences[path] = signature;
                         PostNativeMessage(Program.Json.Serialize(new { type = "reference-update", path, name = item.Name, ok = true, file = item.Description() }));

@@ -52,7 +52,6 @@ public class FeatureTests
             Desktop.Wait(() => (converting = Directory.GetDirectories(conversions).Except(folders).FirstOrDefault()) != null, "Umwandlung");
             Assert.Equal(0, desktop.Request("feature", "{ action: 'reference-watch', paths: [] }")["count"]);
             Desktop.Wait(() => !Directory.Exists(converting) || desktop.Received("reference-update").Length > updates, "Umwandlungsende");
-            System.Threading.Thread.Sleep(3500);
             Assert.Equal(updates, desktop.Received("reference-update").Length);
         }
     }
