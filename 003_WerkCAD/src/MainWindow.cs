@@ -270,7 +270,7 @@ namespace WerkCAD
                         uiLanguage = savedLanguage;
                 }
                 string userData = Path.Combine(dataDirectory!, "Profile");
-                string assets = Path.Combine(dataDirectory!, "Assets", "6.4.24");
+                string assets = Path.Combine(dataDirectory!, "Assets", Program.Version);
                 Directory.CreateDirectory(assets);
                 PreparePdfAssets(assets);
                 string html = Program.Resource("WerkCAD.Desktop.html");
@@ -290,7 +290,7 @@ namespace WerkCAD
                 // Navigate. showWelcome is false when a file is queued to open or in self-test.
                 await core.AddScriptToExecuteOnDocumentCreatedAsync("window.BRIRIBEX_APP_INFO=" + Program.Json.Serialize(new
                 {
-                    version = "6.4.24",
+                    version = Program.Version,
                     dwg = NativeExchange.SupportsDwg(),
                     showWelcome = pendingFile == null && smokeReport == null
                 }) + ";");
@@ -303,7 +303,7 @@ namespace WerkCAD
                     CoreWebView2HostResourceAccessKind.DenyCors);
                 // Drawing copies go through ServeDrawing rather than a folder mapping, so only
                 // registered tokens can be fetched.
-                core.AddWebResourceRequestedFilter("https://briribex-files.local/drawing/*",
+                core.AddWebResourceRequestedFilter(TransferPrefix + "*",
                     CoreWebView2WebResourceContext.All);
                 core.WebResourceRequested += ServeDrawing;
                 core.WebMessageReceived += OnMessage;
@@ -526,7 +526,7 @@ namespace WerkCAD
                 else if (kind == "smoke-result" && smokeReport != null)
                 {
                     if (timeout != null) timeout.Stop();
-                    message["desktopVersion"] = "6.4.24";
+                    message["desktopVersion"] = Program.Version;
                     message["runtimeVersion"] = environment!.BrowserVersionString;
                     File.WriteAllText(smokeReport, Program.Json.Serialize(message), new UTF8Encoding(false));
                     using (FileStream image = File.Create(Path.Combine(dataDirectory!, "BRIRIBEX-Test.png")))

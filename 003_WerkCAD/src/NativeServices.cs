@@ -289,7 +289,7 @@ namespace WerkCAD
                 using (FileStream stream = File.Create(temp))
                 using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create))
                 {
-                    Entry(zip, "Diagnose.json", Program.Json.Serialize(new { version = "6.4.24", createdUtc = DateTime.UtcNow.ToString("o"), os = Environment.OSVersion.VersionString, process64Bit = Environment.Is64BitProcess, runtime = runtimeVersion, drawingIncluded = includeDrawing, document = parsedSummary }));
+                    Entry(zip, "Diagnose.json", Program.Json.Serialize(new { version = Program.Version, createdUtc = DateTime.UtcNow.ToString("o"), os = Environment.OSVersion.VersionString, process64Bit = Environment.Is64BitProcess, runtime = runtimeVersion, drawingIncluded = includeDrawing, document = parsedSummary }));
                     Entry(zip, "Problembeschreibung.txt", description);
                     Entry(zip, "Bitte-lesen.txt", "BRIRIBEX Supportpaket · Entwickler QuariRa\r\nDieses Paket wurde lokal erstellt. Es wurde nicht automatisch versandt.\r\nOhne ausdrückliche Auswahl werden keine Zeichnung, Bilder, Dateipfade oder Zugangsdaten beigefügt.\r\nBei beigefügter Zeichnung können Texte, Bilder und Referenzpfade enthalten sein. Vor Weitergabe prüfen.\r\n");
                     // The drawing goes into the package only when the caller opted in and the text
@@ -350,7 +350,7 @@ namespace WerkCAD
         /// Reports the support contact settings loaded by the constructor, plus fixed version and
         /// developer values.
         /// </summary>
-        private Dictionary<string, object> Status() { return new Dictionary<string, object> { { "ok", true }, { "supportEmail", Str(settings, "supportEmail") }, { "supportUrl", Str(settings, "supportUrl") }, { "version", "6.4.24" }, { "developer", "BRIRIBEX" } }; }
+        private Dictionary<string, object> Status() { return new Dictionary<string, object> { { "ok", true }, { "supportEmail", Str(settings, "supportEmail") }, { "supportUrl", Str(settings, "supportUrl") }, { "version", Program.Version }, { "developer", "BRIRIBEX" } }; }
         internal async Task<object> HandleAsync(Dictionary<string, object> message, string runtimeVersion)
         {
             // Only recovery saves leave the calling context; every other synchronous action runs
@@ -384,7 +384,7 @@ namespace WerkCAD
                 // The installation id must be exactly 64 lowercase hexadecimal characters; a null
                 // id is treated as empty and fails the same way.
                 if (!Regex.IsMatch(activationId ?? "", "^[a-f0-9]{64}$")) throw new InvalidDataException("Installationskennung fehlt.");
-                string body = "Lizenznehmer: " + licensee + "\r\nProdukt: BririBex\r\nVersion: 6.4.24\r\nInstallationskennung: " + activationId + (order.Length == 0 ? "" : "\r\nBestellnummer: " + order) + "\r\nBitte die Lizenzdatei an diese Absenderadresse senden.";
+                string body = "Lizenznehmer: " + licensee + "\r\nProdukt: BririBex\r\nVersion: " + Program.Version + "\r\nInstallationskennung: " + activationId + (order.Length == 0 ? "" : "\r\nBestellnummer: " + order) + "\r\nBitte die Lizenzdatei an diese Absenderadresse senden.";
                 // Subject and body are percent-encoded so that spaces and line breaks survive in
                 // the mailto link opened through the shell.
                 Process.Start(new ProcessStartInfo("mailto:support@cad-service.example?subject=" + Uri.EscapeDataString("BririBex aktivieren") + "&body=" + Uri.EscapeDataString(body)) { UseShellExecute = true });
