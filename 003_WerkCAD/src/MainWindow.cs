@@ -1026,7 +1026,7 @@ namespace WerkCAD
         {
             string id = Convert.ToString(message["id"])!;
             string mode = message.ContainsKey("mode") ? Convert.ToString(message["mode"])! : "export";
-            bool ok = false, documentSaved = false, document = mode == "document" || mode == "document-as";
+            bool ok = false, document = mode == "document" || mode == "document-as";
             string? savedFile = null, filename = null, savedPath = null, error = null;
             try
             {
@@ -1103,9 +1103,8 @@ namespace WerkCAD
                 if (extension0 == ".pdf" && license.pro && license.edition == "hobby")
                 {
                     string marked = await MarkPrivatePdfAsync(bytes);
-                    string m = marked;
-                    if (string.IsNullOrEmpty(m)) throw new InvalidDataException("Private PDF-Kennzeichnung fehlgeschlagen.");
-                    bytes = Convert.FromBase64String(m);
+                    if (string.IsNullOrEmpty(marked)) throw new InvalidDataException("Private PDF-Kennzeichnung fehlgeschlagen.");
+                    bytes = Convert.FromBase64String(marked);
                 }
                 // Checked again because the licence may have changed during the awaits above.
                 LicenseOutput.Check(services.CurrentLicense(), extension0 == ".zip" ? ".zcad" : extension0);
@@ -1270,8 +1269,7 @@ namespace WerkCAD
                 // means the page did not take the drawing.
                 string response = await browser.CoreWebView2.ExecuteScriptAsync(
                     "window.garrodexOpenDrawing76(" + Program.Json.Serialize(item.Description()) + ");true");
-                string outcome = response;
-                if (outcome != "true") throw new InvalidDataException("Die Zeichenoberfläche konnte die Datei nicht übernehmen.");
+                if (response != "true") throw new InvalidDataException("Die Zeichenoberfläche konnte die Datei nicht übernehmen.");
                 // Completed from OnMessage on import-done; the finally clears openResult in every
                 // outcome.
                 return await openResult.Task;
@@ -1331,7 +1329,6 @@ namespace WerkCAD
                     {
                         string filename = hintAvailable ? hintPath! : dialog.FileName;
                         selected = filename;
-                        FileInfo info = new FileInfo(filename);
                         // Approval comes before the copy is made, so a path stays approved even if
                         // preparing it fails.
                         if (reference) approvedReferencePaths.Add(Path.GetFullPath(filename));
@@ -1432,8 +1429,7 @@ namespace WerkCAD
             {
                 await Task.Delay(500);
                 string hasPages = await smokeView.CoreWebView2.ExecuteScriptAsync("document.querySelector('svg')!==null");
-                string pages = hasPages;
-                PostNativeMessage(Program.Json.Serialize(new { type = "print-test", ok = pages == "true" }));
+                PostNativeMessage(Program.Json.Serialize(new { type = "print-test", ok = hasPages == "true" }));
                 smokePopup!.Close();
             }
         }
@@ -1451,8 +1447,7 @@ namespace WerkCAD
             try
             {
                 string dirty = await browser.CoreWebView2.ExecuteScriptAsync("!!(window.WerkCAD && WerkCAD.getFileState().dirty)");
-                string result = dirty;
-                if (result == "true")
+                if (dirty == "true")
                 {
                     DialogResult answer = MessageBox.Show(this, "Die Zeichnung enthält ungespeicherte Änderungen. Vor dem Schliessen als Datei speichern?",
                         "BRIRIBEX", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);

@@ -355,11 +355,11 @@ namespace WerkCAD
         {
             // Only recovery saves leave the calling context; every other synchronous action runs
             // inline, and the licence actions are awaited directly.
-            if (NativeServices.Str(message, "action", 64) == "license-refresh")
+            if (Str(message, "action", 64) == "license-refresh")
                 return await license.RefreshAsync();
-            if (NativeServices.Str(message, "action", 64) == "license-online-import")
+            if (Str(message, "action", 64) == "license-online-import")
                 return await license.ImportOnlineAsync(owner);
-            if (NativeServices.Str(message, "action", 64) != "recovery-save")
+            if (Str(message, "action", 64) != "recovery-save")
                 return Handle(message, runtimeVersion);
             // Waiting asynchronously keeps the caller free while an earlier save finishes; the
             // release in finally frees the slot even when validation throws.
