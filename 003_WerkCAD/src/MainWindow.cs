@@ -412,11 +412,11 @@ namespace WerkCAD
                         var documentTransport = message["documentBase65"] as string;
                         if (documentTransport == null || documentTransport.Length > 70u * 1024 * 1024)
                             throw new InvalidDataException("Sicherungsdaten sind zu gross.");
-                        byte[] protectedDocument = Convert.FromBase64String(documentTransport);
-                        if (protectedDocument.Length > 50 * 1024 * 1024)
+                        byte[] documentBytes = Convert.FromBase64String(documentTransport);
+                        if (documentBytes.Length > 50 * 1024 * 1024)
                             throw new InvalidDataException("Sicherung grösser als 50 MB.");
                         message.Remove("documentBase65");
-                        message["data"] = new UTF8Encoding(false, true).GetString(protectedDocument);
+                        message["data"] = new UTF8Encoding(false, true).GetString(documentBytes);
                     }
                 }
                 // Ends the wait in OnClosing; ok false keeps the window open.
@@ -1027,24 +1027,24 @@ namespace WerkCAD
             string id = Convert.ToString(message["id"])!;
             string mode = message.ContainsKey("mode") ? Convert.ToString(message["mode"])! : "export";
             bool ok = false, document = mode == "document" || mode == "document-as";
-            string? savedFile = null, filename = null, savedPath = null, error = null;
+            string? savedFile = null, savedFormat = null, savedPath = null, error = null;
             try
             {
                 byte[] bytes;
-                string filename0 = Path.GetFileName(Convert.ToString(message["name"]))!;
-                string extension0 = Path.GetExtension(filename0).ToLowerInvariant();
+                string requestedName = Path.GetFileName(Convert.ToString(message["name"]))!;
+                string extension = Path.GetExtension(requestedName).ToLowerInvariant();
                 string[] formats = new[] { ".zcad", ".dxf", ".svg", ".png", ".pdf", ".csv", ".dwg", ".wlib", ".json" };
                 // The licence is checked before any work, with .zip treated as .zcad, and again
                 // after the awaits below.
-                LicenseOutput.Check(services!.CurrentLicense(), extension0 == ".zip" ? ".zcad" : extension0);
-                if (extension0 == ".zip")
+                LicenseOutput.Check(services!.CurrentLicense(), extension == ".zip" ? ".zcad" : extension);
+                if (extension == ".zip")
                 {
                     // A .zip is only accepted as an archive of an opened DWG.
                     if (mode != "archive" || archiveDrawing == null) throw new InvalidOperationException("Zuerst eine DWG öffnen.");
                 }
-                if (extension0 != ".zip" && !formats.Contains(extension0)) throw new InvalidDataException("Dieses Dateiformat kann nicht gespeichert werden.");
+                if (extension != ".zip" && !formats.Contains(extension)) throw new InvalidDataException("Dieses Dateiformat kann nicht gespeichert werden.");
                 // Document modes accept drawing formats only.
-                if (document && !new[] { ".zcad", ".wcad", ".dxf", ".dwg" }.Contains(extension0))
+                if (document && !new[] { ".zcad", ".wcad", ".dxf", ".dwg" }.Contains(extension))
                     throw new InvalidDataException("Kein Zeichnungsformat.");
                 if (message.ContainsKey("staged"))
                 {
@@ -1063,15 +1063,15 @@ namespace WerkCAD
                 // extension. A DWG opened with warnings, or a .dxf saved as .zcad, goes to the
                 // dialog instead.
                 if (mode == "document" && activeDrawingPath != null && !currentSourceIncomplete &&
-                    Path.GetExtension(activeDrawingPath).Equals(extension0, StringComparison.OrdinalIgnoreCase))
+                    Path.GetExtension(activeDrawingPath).Equals(extension, StringComparison.OrdinalIgnoreCase))
                     target = activeDrawingPath;
-                else if (smokeReport != null) target = Path.Combine(dataDirectory!, filename0);
+                else if (smokeReport != null) target = Path.Combine(dataDirectory!, requestedName);
                 else using (SaveFileDialog dialog = new SaveFileDialog())
                 {
                     dialog.Title = NativeText(document ? "BRIRIBEX · Zeichnung speichern unter" : "BRIRIBEX · Datei exportieren");
-                    dialog.FileName = filename0;
-                    dialog.DefaultExt = extension0.Substring(1);
-                    dialog.Filter = extension0.Substring(1).ToUpperInvariant() + "-Datei|*" + extension0;
+                    dialog.FileName = requestedName;
+                    dialog.DefaultExt = extension.Substring(1);
+                    dialog.Filter = extension.Substring(1).ToUpperInvariant() + "-Datei|*" + extension;
                     dialog.AddExtension = true; dialog.OverwritePrompt = true;
                     // A cancelled dialog returns with ok false and no error; the finally still
                     // answers.
@@ -1079,8 +1079,8 @@ namespace WerkCAD
                 }
                 // The user may change the extension in the dialog; a mismatch is refused rather
                 // than writing one format under another's name.
-                if (!Path.GetExtension(target).Equals(extension0, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Die Dateiendung muss zum gewählten Format " + extension0 + " passen. Bitte Speichern unter erneut wählen.");
+                if (!Path.GetExtension(target).Equals(extension, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Die Dateiendung muss zum gewählten Format " + extension + " passen. Bitte Speichern unter erneut wählen.");
                 if (protectedImportPath != null && string.Equals(Path.GetFullPath(target), Path.GetFullPath(protectedImportPath), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Die ursprüngliche Importdatei ist geschützt. Bitte einen anderen Dateinamen wählen.");
                 // Picks what the conflict guard compares against: the fingerprint recorded when
@@ -1089,7 +1089,7 @@ namespace WerkCAD
                 string? protectedOriginal = activeDrawingPath != null &&
                     string.Equals(Path.GetFullPath(target), Path.GetFullPath(activeDrawingPath), StringComparison.OrdinalIgnoreCase)
                     ? activeDrawingFingerprint : FileConflictGuard.ReadFingerprint(target);
-                if (extension0 == ".dwg")
+                if (extension == ".dwg")
                 {
                     // The page sends DXF for DWG output, which is converted here to ACAD2000
                     // unless exchangeVersion names another version.
@@ -1097,18 +1097,18 @@ namespace WerkCAD
                         message.ContainsKey("exchangeVersion") ? Convert.ToString(message["exchangeVersion"])! : "ACAD2000");
                 }
                 LicenseState license = services!.CurrentLicense();
-                bytes = LicenseOutput.Prepare(bytes, extension0 == ".zip" ? ".zcad" : extension0, license);
+                bytes = LicenseOutput.Prepare(bytes, extension == ".zip" ? ".zcad" : extension, license);
                 // Hobby licences with pro access get the private mark on PDF output through the
                 // page.
-                if (extension0 == ".pdf" && license.pro && license.edition == "hobby")
+                if (extension == ".pdf" && license.pro && license.edition == "hobby")
                 {
                     string marked = await MarkPrivatePdfAsync(bytes);
                     if (string.IsNullOrEmpty(marked)) throw new InvalidDataException("Private PDF-Kennzeichnung fehlgeschlagen.");
                     bytes = Convert.FromBase64String(marked);
                 }
                 // Checked again because the licence may have changed during the awaits above.
-                LicenseOutput.Check(services.CurrentLicense(), extension0 == ".zip" ? ".zcad" : extension0);
-                if (extension0 == ".zip")
+                LicenseOutput.Check(services.CurrentLicense(), extension == ".zip" ? ".zcad" : extension);
+                if (extension == ".zip")
                 {
                     // Builds the zip beside the target under a unique temporary name, with the
                     // original file under Original/ and the working drawing as
@@ -1141,12 +1141,12 @@ namespace WerkCAD
                         }
                     }
                     finally { if (File.Exists(temporary)) File.Delete(temporary); }
-                    ok = true; savedFile = Path.GetFileName(target); savedPath = target; filename = "zip";
+                    ok = true; savedFile = Path.GetFileName(target); savedPath = target; savedFormat = "zip";
                 }
                 else
                 {
                     using (FileConflictGuard.Lease(target)) { FileConflictGuard.AssertUnchanged(target, protectedOriginal); Program.WriteFileAtomic(target, bytes); }
-                    ok = true; savedPath = target; savedFile = Path.GetFileName(target); filename = extension0.Substring(1);
+                    ok = true; savedPath = target; savedFile = Path.GetFileName(target); savedFormat = extension.Substring(1);
                     // After a document save the target becomes the active file, its fingerprint is
                     // taken from the written bytes, and the source counts as complete, so the next
                     // plain save goes straight back to it.
@@ -1159,7 +1159,7 @@ namespace WerkCAD
                 }
             }
             catch (Exception exception) { error = NativeText(exception.Message); }
-            finally { PostNativeMessage(Program.Json.Serialize(new { type = "save-result", id, ok, error, name = savedFile, path = savedPath, format = filename, mode = mode })); }
+            finally { PostNativeMessage(Program.Json.Serialize(new { type = "save-result", id, ok, error, name = savedFile, path = savedPath, format = savedFormat, mode })); }
         }
 
         /// <summary>
@@ -1235,11 +1235,11 @@ namespace WerkCAD
             if (args.Request.Method == "GET" && uri.StartsWith(TransferPrefix, StringComparison.Ordinal) &&
                 transfers.TryGetValue(uri.Substring(TransferPrefix.Length), out DrawingTransfer? item))
             {
-                var image = new FileStream(item.Content!, FileMode.Open, FileAccess.Read,
+                var content = new FileStream(item.Content!, FileMode.Open, FileAccess.Read,
                     FileShare.Read | FileShare.Delete, 131072, FileOptions.SequentialScan);
                 // Access-Control-Allow-Origin lets only the app's own host read the response.
-                args.Response = environment!.CreateWebResourceResponse(image, 200, "OK",
-                    "Content-Type: application/octet-stream\r\nAccess-Control-Allow-Origin: https://werkcad.local\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Length: " + image.Length);
+                args.Response = environment!.CreateWebResourceResponse(content, 200, "OK",
+                    "Content-Type: application/octet-stream\r\nAccess-Control-Allow-Origin: https://werkcad.local\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Length: " + content.Length);
             }
             else args.Response = environment!.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store");
         }
