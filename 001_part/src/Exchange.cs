@@ -83,7 +83,7 @@ internal static class Exchange
         control[n + 1] = fit[n - 1];
         curve.Knots.AddRange(t);
         curve.ControlPoints.AddRange(control);
-        curve.Flags = (SplineFlags)((ushort)curve.Flags | 8);
+        curve.Flags |= SplineFlags.Planar;
     }
 
     /// <summary>
@@ -153,10 +153,10 @@ internal static class Exchange
     /// </summary>
     static bool SameContents(CadDocument input, CadDocument output)
     {
-        foreach (var layout in input.BlockRecords.Where(b => b.Layout == null || !b.Layout.IsPaperSpace))
+        foreach (var block in input.BlockRecords.Where(b => b.Layout == null || !b.Layout.IsPaperSpace))
         {
             BlockRecord other;
-            if (!output.BlockRecords.TryGetValue(layout.Name, out other) || !layout.Entities.Select(e => e is Solid ? ObjectType.SOLID : e.ObjectType).SequenceEqual(other.Entities.Select(e => e is Solid ? ObjectType.SOLID : e.ObjectType))) return false;
+            if (!output.BlockRecords.TryGetValue(block.Name, out other) || !block.Entities.Select(e => e is Solid ? ObjectType.SOLID : e.ObjectType).SequenceEqual(other.Entities.Select(e => e is Solid ? ObjectType.SOLID : e.ObjectType))) return false;
         }
         var paper = output.Layouts.Where(l => l.IsPaperSpace).ToDictionary(l => l.Name, StringComparer.OrdinalIgnoreCase);
         foreach (var layout in input.Layouts.Where(l => l.IsPaperSpace))

@@ -137,8 +137,8 @@ internal static class TraceExchange {
 	/// TraceShape objects, matched by handle.
 	/// </summary>
 	internal static HashSet<ulong> FromDxf(string file, CadDocument doc) {
-		var types = new HashSet<ulong>();
-		if (!HasSolids(doc)) return types;
+		var traceHandles = new HashSet<ulong>();
+		if (!HasSolids(doc)) return traceHandles;
 
 		bool trace = false, hasId = false;
 		Tags(file, (k, v) => {
@@ -154,17 +154,17 @@ internal static class TraceExchange {
 			if (trace && k == 5) {
 				var id = Id(v);
 				// A zero or repeated handle could not be matched to exactly one document entity.
-				if (id == 0 || !types.Add(id))
+				if (id == 0 || !traceHandles.Add(id))
 					throw new InvalidDataException("Ungültige TRACE-Objektnummer.");
 				hasId = true;
 			}
 		});
-		if (types.Count == 0) return types;
+		if (traceHandles.Count == 0) return traceHandles;
 
 		// Any handle-valued group naming a TRACE means another object links to it, and the import
 		// then fails.
 		Tags(file, (k, v) => {
-			if (RefCode(k) && types.Contains(Id(v)))
+			if (RefCode(k) && traceHandles.Contains(Id(v)))
 				throw new NotSupportedException(
 					"Verknüpfte TRACE-Fläche. Als DWG 2000 mit QuariRa speichern.");
 		});
@@ -172,7 +172,7 @@ internal static class TraceExchange {
 		var done = new HashSet<ulong>();
 		foreach (var block in doc.BlockRecords) {
 			var before = block.Entities.ToArray();
-			var traces = before.OfType<Solid>().Where(s => types.Contains(s.Handle));
+			var traces = before.OfType<Solid>().Where(s => traceHandles.Contains(s.Handle));
 			foreach (var s in traces) {
 				// Only plain entities are converted; reactors, extension dictionaries, extended
 				// data, proxy graphics or dynamic subclass data make the import fail.
@@ -211,9 +211,9 @@ internal static class TraceExchange {
 				throw new InvalidDataException("Die Zeichenreihenfolge der TRACE-Fläche hat sich geändert.");
 		}
 		// Every TRACE handle found in the file must have been matched to a Solid in some block.
-		if (!done.SetEquals(types))
+		if (!done.SetEquals(traceHandles))
 			throw new InvalidDataException("Nicht zugeordnete TRACE-Fläche.");
-		return types;
+		return traceHandles;
 	}
 
 	/// <summary>
@@ -230,8 +230,8 @@ internal static class TraceExchange {
 	/// object's offset through the reader's private handle map, reached by reflection.
 	/// </summary>
 	internal static HashSet<ulong> FromDwg(DwgReader reader, Stream input, CadDocument doc) {
-		var types = new HashSet<ulong>();
-		if (!HasSolids(doc)) return types;
+		var traceHandles = new HashSet<ulong>();
+		if (!HasSolids(doc)) return traceHandles;
 
 		var d = typeof(DwgReader);
 		var getter = d.GetMethod("readHandles", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -287,14 +287,14 @@ internal static class TraceExchange {
 					} else kind = m == 2 ? 0 : 256;
 				}
 				// Any type other than TRACE or SOLID throws.
-				if (kind == (int)ObjectType.TRACE) types.Add(s.Handle);
+				if (kind == (int)ObjectType.TRACE) traceHandles.Add(s.Handle);
 				else if (kind != (int)ObjectType.SOLID)
 					throw new InvalidDataException("Unerwartete Typkennung einer DWG-Fläche.");
 			}
 		} finally {
 			if (sections is IDisposable disposable) disposable.Dispose();
 		}
-		return types;
+		return traceHandles;
 	}
 
 	/// <summary>
