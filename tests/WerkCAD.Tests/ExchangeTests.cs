@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-/// <summary>Zel2CAD.Exchange.exe (jobs X1, X2, X3) run as a user runs it.</summary>
+/// <summary>Zel2CAD.Exchange.exe run as a user runs it.</summary>
 public class ExchangeTests
 {
     readonly string folder = Drawings.Folder();
@@ -13,7 +13,7 @@ public class ExchangeTests
     [Theory]
     [InlineData("ACAD2000", "AC1015")]
     [InlineData("ACAD2018", "AC1032")]
-    public void X1_DxfToDwgIsCheckedAndPrintsTheCounts(string version, string tag)
+    public void DxfToDwgIsCheckedAndPrintsTheCounts(string version, string tag)
     {
         string dxf = Drawings.Write(folder, "plan.dxf", Drawings.Plan), dwg = Path.Combine(folder, "plan.dwg");
         var run = Drawings.Run("Zel2CAD.Exchange.exe", dxf, dwg, version);
@@ -24,7 +24,7 @@ public class ExchangeTests
     }
 
     [Fact]
-    public void X2_DwgToDxfRestoresTraceAndCompletesFitSplines()
+    public void DwgToDxfRestoresTraceAndCompletesFitSplines()
     {
         string dwg = Path.Combine(folder, "plan.dwg"), back = Path.Combine(folder, "back.dxf");
         Assert.Equal(0, Drawings.Run("Zel2CAD.Exchange.exe", Drawings.Write(folder, "plan.dxf", Drawings.Plan), dwg, "ACAD2018").Item1);
@@ -39,7 +39,7 @@ public class ExchangeTests
     }
 
     [Fact]
-    public void X3_VerifyLayoutsMatchesTheDwgAndRefusesAChangedLayout()
+    public void VerifyLayoutsMatchesTheDwgAndRefusesAChangedLayout()
     {
         string dxf = Drawings.Write(folder, "plan.dxf", Drawings.Plan), dwg = Path.Combine(folder, "plan.dwg");
         Assert.Equal(0, Drawings.Run("Zel2CAD.Exchange.exe", dxf, dwg).Item1);

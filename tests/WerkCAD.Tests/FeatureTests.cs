@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>Jobs W5 to W15, each from the program's start through the page's controls.</summary>
+/// <summary>WerkCAD.exe's features, each from the program's start through the page's controls.</summary>
 public class FeatureTests
 {
     readonly string data = Path.Combine(Drawings.Folder(), "data");
@@ -21,7 +21,7 @@ public class FeatureTests
     static object[] List(object value) { return ((System.Collections.IEnumerable)value).Cast<object>().ToArray(); }
 
     [Fact]
-    public void W5_AWatchedReferenceIsUpdatedReportedOnceWhenGoneAndReleased()
+    public void AWatchedReferenceIsUpdatedReportedOnceWhenGoneAndReleased()
     {
         string file = Drawings.Write(data, "referenz.dxf", Drawings.Plan);
         using (var desktop = new Desktop(data))
@@ -59,7 +59,7 @@ public class FeatureTests
     static string Count(string folder) { return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.zcad").Length.ToString() : "0"; }
 
     [Fact]
-    public void W6_CloudBackupsLandInTheChosenFolderSkipTheUnchangedKeepFiveAndRunEveryInterval()
+    public void CloudBackupsLandInTheChosenFolderSkipTheUnchangedKeepFiveAndRunEveryInterval()
     {
         using (var desktop = new Desktop(data))
         {
@@ -91,7 +91,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W7_TheEngineChoiceSetsTheWriteVersions()
+    public void TheEngineChoiceSetsTheWriteVersions()
     {
         using (var desktop = new Desktop(data))
         {
@@ -113,7 +113,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W8_TheTrialIsShownAndWhatIsNotSignedWithTheProductsKeysIsRefused()
+    public void TheTrialIsShownAndWhatIsNotSignedWithTheProductsKeysIsRefused()
     {
         using (var rsa = new RSACryptoServiceProvider(2048))
         using (var desktop = new Desktop(data))
@@ -141,7 +141,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W9_W10_SupportPackageAndLegalInfo()
+    public void SupportPackageAndLegalInfo()
     {
         using (var desktop = new Desktop(data))
         {
@@ -163,7 +163,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W11_AnInstalledTrueTypeFontComesBackAndAnUnknownOneDoesNot()
+    public void AnInstalledTrueTypeFontComesBackAndAnUnknownOneDoesNot()
     {
         string fonts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts");
         string family = "WerkCAD Test " + Guid.NewGuid().ToString("N").Substring(0, 8), file = Path.Combine(fonts, family + ".ttf");
@@ -192,7 +192,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W12_ARecoverySavedWhileDirtyIsOfferedAtTheNextStart()
+    public void ARecoverySavedWhileDirtyIsOfferedAtTheNextStart()
     {
         using (var desktop = new Desktop(data))
         {
@@ -208,7 +208,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W13_TheLanguageIsKeptAndUsedForNativeMessages()
+    public void TheLanguageIsKeptAndUsedForNativeMessages()
     {
         using (var desktop = new Desktop(data))
         {
@@ -227,7 +227,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W14_ThePrintViewShowsTheDrawingAndIsBlockedWithoutALicence()
+    public void ThePrintViewShowsTheDrawingAndIsBlockedWithoutALicence()
     {
         using (var desktop = new Desktop(data))
         {
@@ -248,7 +248,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void W15_ClosingWithUnsavedChangesAsksSavesAndKeepsTheDrawing()
+    public void ClosingWithUnsavedChangesAsksSavesAndKeepsTheDrawing()
     {
         string plan = Drawings.Write(data, "plan.zcad", "{\"format\":\"werkcad\",\"version\":\"6.4.24\",\"cloudId\":\"0123456789abcdef0123456789abcdef\",\"name\":\"plan\",\"entities\":[{\"type\":\"circle\",\"cx\":1,\"cy\":1,\"r\":2}]}");
         var desktop = new Desktop(data, false, plan);

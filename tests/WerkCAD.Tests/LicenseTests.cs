@@ -8,7 +8,7 @@ using WerkCAD;
 using Xunit;
 
 /// <summary>
-/// NativeLicense.Verify's branches (job W17) with keys and claims of the tests' own: no licence
+/// NativeLicense.Verify's branches with keys and claims of the tests' own: no licence
 /// here is signed with the product's keys.
 /// </summary>
 public class LicenseTests

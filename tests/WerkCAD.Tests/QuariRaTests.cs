@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-/// <summary>QuariRa.Dwg.exe (jobs Q1, Q2, Q3) with its engine page in the stand-in WebView2.</summary>
+/// <summary>QuariRa.Dwg.exe with its engine page in the stand-in WebView2.</summary>
 public class QuariRaTests
 {
     readonly string folder = Drawings.Folder();
@@ -17,7 +17,7 @@ public class QuariRaTests
     }
 
     [Fact]
-    public void Q1_DxfToDwg2000OpensInTheOtherConverter()
+    public void DxfToDwg2000OpensInTheOtherConverter()
     {
         string dwg = Path.Combine(folder, "q.dwg"), back = Path.Combine(folder, "back.dxf");
         Assert.Equal(0, Drawings.Run("QuariRa.Dwg.exe", Drawings.Write(folder, "plan.dxf", Drawings.Plan), dwg).Item1);
@@ -28,7 +28,7 @@ public class QuariRaTests
     }
 
     [Fact]
-    public void Q2_DwgFromTheOtherConverterToDxf()
+    public void DwgFromTheOtherConverterToDxf()
     {
         string dxf = Path.Combine(folder, "q.dxf");
         Assert.Equal(0, Drawings.Run("QuariRa.Dwg.exe", Dwg2000(), dxf).Item1);
@@ -38,7 +38,7 @@ public class QuariRaTests
     }
 
     [Fact]
-    public void Q3_ModellLeavesPaperSpaceOutAndSaysSo()
+    public void ModellLeavesPaperSpaceOutAndSaysSo()
     {
         string dxf = Path.Combine(folder, "model.dxf");
         var run = Drawings.Run("QuariRa.Dwg.exe", Dwg2000(), dxf, "MODELL");

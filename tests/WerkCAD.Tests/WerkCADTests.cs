@@ -7,7 +7,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
-/// <summary>WerkCAD.exe run as a user runs it: the self-test drives the real window, page and stand-in (jobs W1 to W4, W16).</summary>
+/// <summary>WerkCAD.exe run as a user runs it: the self-test drives the real window, page and stand-in.</summary>
 public class WerkCADTests
 {
     readonly string folder = Drawings.Folder();
@@ -24,7 +24,7 @@ public class WerkCADTests
     static Dictionary<string, object> Check(Dictionary<string, object> report, string name) { return (Dictionary<string, object>)((Dictionary<string, object>)report["checks"])[name]; }
 
     [Fact]
-    public void W1_W3_W16_TheSelfTestShowsThePageAndSavesEachFormat()
+    public void TheSelfTestShowsThePageAndSavesEachFormat()
     {
         string data = Path.Combine(folder, "data");
         var report = SmokeTest(data);
@@ -45,7 +45,7 @@ public class WerkCADTests
     [Theory]
     [InlineData("plan.dxf")]
     [InlineData("plan.zcad")]
-    public void W2_ADrawingGivenAsArgumentIsOpened(string name)
+    public void ADrawingGivenAsArgumentIsOpened(string name)
     {
         string drawing = name.EndsWith(".dxf") ? Drawings.Write(folder, name, Drawings.Plan)
             : Drawings.Write(folder, name, "{\"format\":\"werkcad\",\"version\":\"6.4.24\",\"cloudId\":\"0123456789abcdef0123456789abcdef\",\"name\":\"plan\",\"entities\":[{\"type\":\"circle\",\"cx\":1,\"cy\":1,\"r\":2}]}");
@@ -57,7 +57,7 @@ public class WerkCADTests
     }
 
     [Fact]
-    public void W2_W4_ADwgOpensThroughTheConverterAndItsArchiveKeepsTheOriginal()
+    public void ADwgOpensThroughTheConverterAndItsArchiveKeepsTheOriginal()
     {
         string dwg = Path.Combine(folder, "plan.dwg"), data = Path.Combine(folder, "data");
         Assert.Equal(0, Drawings.Run("Zel2CAD.Exchange.exe", Drawings.Write(folder, "plan.dxf", Drawings.Plan), dwg, "ACAD2000").Item1);
