@@ -70,6 +70,12 @@ internal static class Drawings
         }
     }
 
+    /// <summary>Sends a signal such as STOP or CONT to a process.</summary>
+    internal static void Signal(string signal, string process)
+    {
+        using (var kill = Process.Start("kill", "-" + signal + " " + process)) kill.WaitForExit();
+    }
+
     /// <summary>The DXF groups of a file as "code value" lines.</summary>
     internal static string[] Pairs(string path)
     {

@@ -50,10 +50,30 @@ public class FeatureTests
             File.SetLastWriteTimeUtc(dwg, DateTime.UtcNow.AddMinutes(1));
             string converting = null;
             Desktop.Wait(() => (converting = Directory.GetDirectories(conversions).Except(folders).FirstOrDefault()) != null, "Umwandlung");
-            Assert.Equal(0, desktop.Request("feature", "{ action: 'reference-watch', paths: [] }")["count"]);
+            // The converter is held stopped until the clear is answered, so the clear always lands while the conversion is awaited.
+            string converter = null;
+            Desktop.Wait(() => (converter = Converter(converting)) != null, "Konverter");
+            Drawings.Signal("STOP", converter);
+            try { Assert.Equal(0, desktop.Request("feature", "{ action: 'reference-watch', paths: [] }")["count"]); }
+            finally { Drawings.Signal("CONT", converter); }
             Desktop.Wait(() => !Directory.Exists(converting) || desktop.Received("reference-update").Length > updates, "Umwandlungsende");
             Assert.Equal(updates, desktop.Received("reference-update").Length);
         }
+    }
+
+    /// <summary>The process id of the converter that works in the folder, or null.</summary>
+    static string Converter(string folder)
+    {
+        foreach (string process in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit)))
+        {
+            try
+            {
+                string command = File.ReadAllText(Path.Combine("/proc", process, "cmdline"));
+                if (command.Contains("QuariRa.Dwg.exe") && command.Contains(folder)) return process;
+            }
+            catch (IOException) { }
+        }
+        return null;
     }
 
     static string Count(string folder) { return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.zcad").Length.ToString() : "0"; }
